@@ -196,7 +196,8 @@ namespace InsightDraw.Commands
             if (_cornerPolyIdx[j] != _cornerPolyIdx[idx]) continue;
             if (poly[ni].DistanceTo(_conduit.Corners[j].Position) > 1e-6) continue;
             double segLen = poly[vi].DistanceTo(poly[ni]);
-            double nbrSB = FilletGeometry.GetSetback(_conduit.Corners[j], poly, j, _conduit.Corners, closed, segCount);
+            int first = _cornerPolyIdx.IndexOf(_cornerPolyIdx[idx]);
+            double nbrSB = FilletGeometry.GetSetback(_conduit.Corners[j], poly, j - first, _conduit.Corners.GetRange(first, poly.Count), closed, segCount);
             double maxSB = segLen * 0.999 - nbrSB;
             if (maxSB > 0 && _tanHalfAngles[idx] > 1e-10)
               radius = Math.Min(radius, maxSB * _tanHalfAngles[idx]);
