@@ -47,6 +47,13 @@ namespace InsightDraw.Tests
             finally { Console.SetOut(stdout); }
         }
 
+        /// <summary>A polyline's vertices as "x,y x,y …".</summary>
+        public static string Vertices(Curve curve)
+        {
+            Assert.True(curve.TryGetPolyline(out var pl));
+            return string.Join(" ", pl.Select(p => $"{p.X:0.###},{p.Y:0.###}"));
+        }
+
         public static void Near(Point3d expected, Point3d actual)
             => Assert.True(expected.DistanceTo(actual) < 1e-6, $"expected {expected}, got {actual}");
     }

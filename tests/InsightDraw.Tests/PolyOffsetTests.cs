@@ -7,12 +7,6 @@ namespace InsightDraw.Tests
 {
     public class PolyOffsetTests
     {
-        private static string Vertices(Curve curve)
-        {
-            Assert.True(curve.TryGetPolyline(out var pl));
-            return string.Join(" ", pl.Select(p => $"{p.X:0.###},{p.Y:0.###}"));
-        }
-
         private const string Outside = "0,-2 12,-2 12,10", Inside = "0,2 8,2 8,10";
 
         [Fact]
@@ -27,7 +21,7 @@ namespace InsightDraw.Tests
             Assert.Equal(Result.Success, result);
             Assert.Contains("Offset distance set to 2.00", output);
             Assert.Contains("1 offset curve(s) added.", output);
-            var sides = new[] { Vertices(Host.Geometry(doc, 1)), Vertices(Host.Geometry(doc, 2)) };
+            var sides = new[] { Host.Vertices(Host.Geometry(doc, 1)), Host.Vertices(Host.Geometry(doc, 2)) };
             Assert.Contains(Outside, sides);
             Assert.Contains(Inside, sides);
         }
@@ -42,7 +36,7 @@ namespace InsightDraw.Tests
 
             Assert.Contains("Both sides: on", output);
             Assert.Contains("2 offset curve(s) added.", output);
-            Assert.Equal(new[] { Inside, Outside }.OrderBy(s => s), new[] { Vertices(Host.Geometry(doc, 1)), Vertices(Host.Geometry(doc, 2)) }.OrderBy(s => s));
+            Assert.Equal(new[] { Inside, Outside }.OrderBy(s => s), new[] { Host.Vertices(Host.Geometry(doc, 1)), Host.Vertices(Host.Geometry(doc, 2)) }.OrderBy(s => s));
         }
 
         [Fact]
@@ -55,8 +49,8 @@ namespace InsightDraw.Tests
             Host.Run("PolyOffset", "0", "drag 10,5 7.3,5 ctrl", "");
 
             Assert.Contains("view: Offset: 3.00", output);
-            Assert.Equal("0,-3 13,-3 13,10", Vertices(Host.Geometry(doc, 1)));
-            Assert.Equal("0,3 7,3 7,10", Vertices(Host.Geometry(doc, 2)));
+            Assert.Equal("0,-3 13,-3 13,10", Host.Vertices(Host.Geometry(doc, 1)));
+            Assert.Equal("0,3 7,3 7,10", Host.Vertices(Host.Geometry(doc, 2)));
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using System.Linq;
 using Rhino.Commands;
 using Rhino.Geometry;
 using Xunit;
@@ -7,12 +6,6 @@ namespace InsightDraw.Tests
 {
     public class SegmentSlideTests
     {
-        private static string Vertices(Curve curve)
-        {
-            Assert.True(curve.TryGetPolyline(out var pl));
-            return string.Join(" ", pl.Select(p => $"{p.X:0.###},{p.Y:0.###}"));
-        }
-
         [Fact]
         public void DraggingASegmentTrimsItsNeighboursAndConfirmAddsTheResult()
         {
@@ -24,8 +17,8 @@ namespace InsightDraw.Tests
             Assert.Equal(Result.Success, result);
             Assert.Contains("view: Slide: 3.00", output);
             Assert.Contains("Segment slide applied.", output);
-            Assert.Equal("0,0 13,0 13,10 0,10", Vertices(Host.Geometry(doc, 1)));
-            Assert.Equal("0,0 10,0 10,10 0,10", Vertices(Host.Geometry(doc, 0)));
+            Assert.Equal("0,0 13,0 13,10 0,10", Host.Vertices(Host.Geometry(doc, 1)));
+            Assert.Equal("0,0 10,0 10,10 0,10", Host.Vertices(Host.Geometry(doc, 0)));
         }
 
         [Fact]
@@ -36,7 +29,7 @@ namespace InsightDraw.Tests
 
             Host.Run("SegmentSlide", "0", "drag 5,0 5,-2", "drag 5,-2 5,-3", "");
 
-            Assert.Equal("0,-3 10,-3 10,6 0,6 0,-3", Vertices(Host.Geometry(doc, 1)));
+            Assert.Equal("0,-3 10,-3 10,6 0,6 0,-3", Host.Vertices(Host.Geometry(doc, 1)));
         }
 
         [Fact]
@@ -47,7 +40,7 @@ namespace InsightDraw.Tests
 
             Host.Run("SegmentSlide", "0", "drag 5,0 5,-2", "");
 
-            Assert.Equal("0,-2 10,-2 10,10", Vertices(Host.Geometry(doc, 1)));
+            Assert.Equal("0,-2 10,-2 10,10", Host.Vertices(Host.Geometry(doc, 1)));
         }
 
         [Fact]
