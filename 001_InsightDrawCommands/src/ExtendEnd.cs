@@ -350,7 +350,8 @@ namespace InsightDraw.Commands
 
         private void RebuildPreview()
         {
-            if (_conduit.PreviewExtension == null) return;
+            // After a drag is locked in, the preview is the new source and its length is 0.
+            if (_conduit.PreviewExtension == null || _conduit.ExtensionLength < 0.001) return;
             // Rebuilds from a point at the current length along the end tangent. Only the distance
             // is used, so the sign of the tangent does not matter.
             RebuildPreviewAtPoint(_extendingStart

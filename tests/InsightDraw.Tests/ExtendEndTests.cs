@@ -24,12 +24,13 @@ namespace InsightDraw.Tests
         }
 
         [Fact]
-        public void StartHandleExtendsBackwardsAndDragsAddUp()
+        public void StartHandleExtendsBackwardsAndDragsAddUpThroughAModeChange()
         {
             var doc = Host.NewDoc();
             Host.Polyline(doc, 0, 0, 10, 0);
 
-            Host.Run("ExtendEnd", "0", "drag 0,0 -3,0", "drag -3,0 -5,0", "");
+            // A mode change after the drags keeps the locked-in length.
+            Host.Run("ExtendEnd", "0", "drag 0,0 -3,0", "drag -3,0 -5,0", "m", "");
 
             Host.Near(new Point3d(-5, 0, 0), Host.Geometry(doc, 1).PointAtStart);
         }
