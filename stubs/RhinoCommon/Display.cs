@@ -36,15 +36,14 @@ namespace Rhino.Display
         public RhinoViewport Viewport { get; }
     }
 
-    /// <summary>Keeps the texts and curves drawn into it; lines, 2d lines and points leave no record.</summary>
+    /// <summary>Keeps the texts drawn into it; geometry is not rendered.</summary>
     public class DisplayPipeline
     {
         internal readonly List<string> Texts = new List<string>();
-        internal readonly List<Curve> Curves = new List<Curve>();
 
-        public void DrawCurve(Curve curve, Color color, int thickness) => Curves.Add(curve);
-        public void DrawLine(Line line, Color color, int thickness) => Curves.Add(new LineCurve(line.From, line.To));
-        public void DrawPolyline(IEnumerable<Point3d> polyline, Color color, int thickness) => Curves.Add(new PolylineCurve(polyline));
+        public void DrawCurve(Curve curve, Color color, int thickness) { }
+        public void DrawLine(Line line, Color color, int thickness) { }
+        public void DrawPolyline(IEnumerable<Point3d> polyline, Color color, int thickness) { }
         public void Draw2dText(string text, Color color, Point2d screenCoordinate, bool middleJustified, int height) => Texts.Add(text);
         public void Draw2dLine(Point from, Point to, Color color, float thickness) { }
         public void DrawPoint(Point3d point, PointStyle style, int radius, Color color) { }
@@ -55,8 +54,6 @@ namespace Rhino.Display
         public RhinoViewport ActiveViewport { get; } = new RhinoViewport();
         /// <summary>The texts drawn by the last redraw, in drawing order.</summary>
         public List<string> Texts { get; internal set; } = new List<string>();
-        /// <summary>The curves, lines and polylines drawn by the last redraw.</summary>
-        public List<Curve> Curves { get; internal set; } = new List<Curve>();
     }
 
     /// <summary>A plan view: 10 client pixels a world unit, world origin at client (400, 300), y up.</summary>

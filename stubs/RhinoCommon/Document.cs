@@ -32,8 +32,6 @@ namespace Rhino
     /// <summary>The one plan view, and what its last redraw drew.</summary>
     public class ViewTable
     {
-        private string _shownTexts = "";
-
         public RhinoView ActiveView { get; } = new RhinoView();
 
         /// <summary>
@@ -44,12 +42,9 @@ namespace Rhino
             var pipeline = new DisplayPipeline();
             var args = new DrawEventArgs(pipeline, ActiveView.ActiveViewport);
             foreach (var conduit in DisplayConduit.EnabledConduits.ToList()) conduit.Draw(args);
+            bool changed = !pipeline.Texts.SequenceEqual(ActiveView.Texts);
             ActiveView.Texts = pipeline.Texts;
-            ActiveView.Curves = pipeline.Curves;
-            string shown = string.Join(" | ", pipeline.Texts);
-            if (shown == _shownTexts) return;
-            _shownTexts = shown;
-            if (shown.Length > 0) RhinoApp.WriteLine("view: " + shown);
+            if (changed && pipeline.Texts.Count > 0) RhinoApp.WriteLine("view: " + string.Join(" | ", pipeline.Texts));
         }
     }
 

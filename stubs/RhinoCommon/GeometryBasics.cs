@@ -70,9 +70,7 @@ namespace Rhino.Geometry
 
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
         public static Vector3d operator *(Vector3d a, double s) => new Vector3d(a.X * s, a.Y * s, a.Z * s);
-        public static Vector3d operator *(double s, Vector3d a) => a * s;
         public static Vector3d operator /(Vector3d a, double s) => new Vector3d(a.X / s, a.Y / s, a.Z / s);
         /// <summary>The dot product.</summary>
         public static double operator *(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
@@ -91,7 +89,6 @@ namespace Rhino.Geometry
         public Point3d From { get; set; }
         public Point3d To { get; set; }
         public Vector3d Direction => To - From;
-        public double Length => Direction.Length;
 
         public Point3d PointAt(double t) => From + Direction * t;
 

@@ -109,7 +109,6 @@ namespace Rhino.Input.Custom
         private bool _acceptNothing, _acceptString, _acceptNumber;
         private double _number;
         private string _string;
-        private Point3d _point = Point3d.Unset;
 
         public event EventHandler<GetPointDrawEventArgs> DynamicDraw;
 
@@ -119,7 +118,6 @@ namespace Rhino.Input.Custom
         public void AcceptNumber(bool enable, bool acceptZero) => _acceptNumber = enable;
         public double Number() => _number;
         public string StringResult() => _string;
-        public Point3d Point() => _point;
 
         /// <summary>
         /// Reads lines until one gives a result. Mouse lines (move, drag, click) go to the enabled
@@ -149,11 +147,10 @@ namespace Rhino.Input.Custom
                         bool cancelled = Mouse(MouseCallback.Kind.Down, at, shift, ctrl);
                         cancelled |= Mouse(MouseCallback.Kind.Up, at, shift, ctrl);
                         if (cancelled) continue;
-                        _point = at;
                         return GetResult.Point;
                 }
                 if (_acceptNumber && CommandLine.TryNumber(line, out _number)) return GetResult.Number;
-                if (CommandLine.TryPoint(line, out _point)) return GetResult.Point;
+                if (CommandLine.TryPoint(line, out _)) return GetResult.Point;
                 if (_acceptString) { _string = line; return GetResult.String; }
                 RhinoApp.WriteLine("Unknown input: " + line);
             }
