@@ -87,12 +87,17 @@ namespace Rhino.Geometry
         /// <summary>True for a chain of lines only; the polyline holds their end points.</summary>
         public bool TryGetPolyline(out Polyline polyline)
         {
-            var ps = Pieces();
-            polyline = null;
-            if (ps.Any(p => p.IsArc)) return false;
-            polyline = new Polyline { ps[0].A };
-            polyline.AddRange(ps.Select(p => p.B));
-            return true;
+            polyline = LineVertices(Pieces());
+            return polyline != null;
+        }
+
+        /// <summary>The end points of a chain of lines; null when the chain holds an arc.</summary>
+        private static Polyline LineVertices(List<Piece> ps)
+        {
+            if (ps.Any(p => p.IsArc)) return null;
+            var vertices = new Polyline { ps[0].A };
+            vertices.AddRange(ps.Select(p => p.B));
+            return vertices;
         }
 
         public bool IsPolyline() => TryGetPolyline(out _);
@@ -224,12 +229,8 @@ namespace Rhino.Geometry
         /// <summary>A chain as the plainest curve: a polyline, a single arc, or a polycurve.</summary>
         internal static Curve FromPieces(List<Piece> ps)
         {
-            if (ps.All(p => !p.IsArc))
-            {
-                var pts = new Polyline { ps[0].A };
-                pts.AddRange(ps.Select(p => p.B));
-                return new PolylineCurve(pts);
-            }
+            var vertices = LineVertices(ps);
+            if (vertices != null) return new PolylineCurve(vertices);
             if (ps.Count == 1) return new ArcCurve(ps[0].Arc);
             var pc = new PolyCurve();
             foreach (var p in ps)
