@@ -16,7 +16,7 @@ namespace InsightDraw.Commands
         /// corner belongs to.
         /// </summary>
         public List<CornerState> Corners { get; set; }
-        public Curve PreviewCurve { get; set; }
+        public List<Curve> PreviewCurves { get; set; }
         public List<int> CornerPolylineIndex { get; set; }
         public List<Polyline> PreviewPolylines { get; set; }
         public int ActiveHandle { get; set; } = -1;
@@ -44,8 +44,9 @@ namespace InsightDraw.Commands
             if (PreviewPolylines != null)
                 foreach (var pl in PreviewPolylines)
                     display.DrawPolyline(pl, ColPreview, 2);
-            if (PreviewCurve != null)
-                display.DrawCurve(PreviewCurve, ColPreview, 2);
+            if (PreviewCurves != null)
+                foreach (var c in PreviewCurves)
+                    display.DrawCurve(c, ColPreview, 2);
 
             for (int i = 0; i < Corners.Count; i++)
             {

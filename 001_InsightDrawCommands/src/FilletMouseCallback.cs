@@ -22,9 +22,10 @@ namespace InsightDraw.Commands
 
     private bool _isDragging;
     private int _dragHandle = -1;
-    private Point3d _arcCentre = Point3d.Unset;
+    private double _startRadius;
     private Vector3d[] _edgeDirs = Array.Empty<Vector3d>();
     private double[] _tanHalfAngles = Array.Empty<double>();
+    private Vector3d[] _planeNormals = Array.Empty<Vector3d>();
 
     public event Action DragCompleted;
 
@@ -53,6 +54,7 @@ namespace InsightDraw.Commands
       var corners = _conduit.Corners;
       _edgeDirs = new Vector3d[corners.Count];
       _tanHalfAngles = new double[corners.Count];
+      _planeNormals = new Vector3d[corners.Count];
 
       for (int i = 0; i < corners.Count; i++)
       {
@@ -85,8 +87,11 @@ namespace InsightDraw.Commands
         // Clamped because rounding can push the dot product of unit vectors just past ±1, which
         // would make Acos return NaN.
         double cosA = Math.Max(-1.0, Math.Min(1.0, toP * toN));
-        // For a right angle, tan(45°) = 1, so a drag of 3 units along the bisector gives radius 3.
+        // For a right angle, tan(45°) = 1, so a drag of 3 units along the bisector adds 3 to the
+        // radius.
         _tanHalfAngles[i] = Math.Tan(Math.Acos(cosA) / 2.0);
+        // The plane of the corner's two edges, in which the drag is measured.
+        _planeNormals[i] = Vector3d.CrossProduct(toP, toN);
       }
     }
 
@@ -128,10 +133,9 @@ namespace InsightDraw.Commands
         _dragHandle = hit;
         _conduit.ActiveHandle = hit;
 
-        var corner = _conduit.Corners[hit];
-        // With an existing fillet the radius follows distance to its arc centre; with none, the
-        // centre is found on the first move that yields a radius.
-        _arcCentre = corner.Radius > 0.001 ? ComputeArcCentre(hit) : Point3d.Unset;
+        // The drag starts from the corner's current radius, so an existing fillet keeps its size
+        // while the cursor stays on the handle.
+        _startRadius = _conduit.Corners[hit].Radius;
 
         e.Cancel = true;
       }
@@ -150,23 +154,13 @@ namespace InsightDraw.Commands
       if (vp == null) return;
 
       var ray = vp.ClientToWorld(e.ViewportPoint);
-      // Projects the cursor ray to a point near the dragged corner's height.
-      var rayPt = ClosestPointOnLine(ray, _conduit.Corners[_dragHandle].Position);
+      // Projects the cursor ray to a point in the plane of the dragged corner.
+      var rayPt = ClosestPointOnLine(ray, _conduit.Corners[_dragHandle].Position, _planeNormals[_dragHandle]);
 
-      double radius;
-      if (_arcCentre != Point3d.Unset)
-      {
-        radius = _arcCentre.DistanceTo(rayPt);
-      }
-      else
-      {
-        var toDrag = rayPt - _conduit.Corners[_dragHandle].Position;
-        // Only motion along the bisector away from the corner grows the radius; dragging inward
-        // gives 0.
-        radius = Math.Max(0, toDrag * _edgeDirs[_dragHandle]) * _tanHalfAngles[_dragHandle];
-        if (radius > 0.001)
-          _arcCentre = ComputeArcCentre(_dragHandle, radius);
-      }
+      var toDrag = rayPt - _conduit.Corners[_dragHandle].Position;
+      // One rule for the whole drag: motion along the bisector away from the corner adds to the
+      // radius at the press, motion back past the corner takes from it, down to 0.
+      double radius = Math.Max(0, _startRadius + (toDrag * _edgeDirs[_dragHandle]) * _tanHalfAngles[_dragHandle]);
 
       double snap = 0;
       if (e.ShiftKeyDown) snap = _snapCoarse;
@@ -237,8 +231,8 @@ namespace InsightDraw.Commands
 
     private void RebuildPreview()
     {
-      // Builds one filleted curve per polyline from only its own corners; several results are
-      // shown joined in one PolyCurve.
+      // Builds one filleted curve per polyline from only its own corners; each result is drawn
+      // as its own curve.
       var curves = new List<Curve>();
       for (int i = 0; i < _polylines.Count; i++)
       {
@@ -251,13 +245,7 @@ namespace InsightDraw.Commands
       }
 
       // If no curve was built the previous preview is left in place.
-      if (curves.Count == 1) _conduit.PreviewCurve = curves[0];
-      else if (curves.Count > 1)
-      {
-        var comp = new PolyCurve();
-        foreach (var c in curves) comp.Append(c);
-        _conduit.PreviewCurve = comp;
-      }
+      if (curves.Count > 0) _conduit.PreviewCurves = curves;
     }
 
     private static int FindVertexIndex(Polyline poly, Point3d pt)
@@ -274,17 +262,18 @@ namespace InsightDraw.Commands
       return best;
     }
 
-    private static Point3d ClosestPointOnLine(Line ray, Point3d anchor)
+    private static Point3d ClosestPointOnLine(Line ray, Point3d anchor, Vector3d normal)
     {
       var dir = ray.Direction;
       dir.Unitize();
 
-      // Prefers the point where the ray crosses the horizontal plane through the anchor, if that
-      // lies in front of the eye.
-      double zDir = dir.Z;
+      // Prefers the point where the ray crosses the plane through the anchor with that normal
+      // (horizontal when the normal is zero), if that lies in front of the eye.
+      if (!normal.Unitize()) normal = Vector3d.ZAxis;
+      double zDir = dir * normal;
       if (Math.Abs(zDir) > 1e-6)
       {
-        double t = (anchor.Z - ray.From.Z) / zDir;
+        double t = ((anchor - ray.From) * normal) / zDir;
         if (t > 0) return ray.From + dir * t;
       }
 
@@ -292,39 +281,6 @@ namespace InsightDraw.Commands
       // the anchor, never behind the origin.
       double proj = (anchor - ray.From) * dir;
       return ray.From + dir * Math.Max(0, proj);
-    }
-
-    private Point3d ComputeArcCentre(int cornerIdx, double overrideRadius = -1)
-    {
-      var corner = _conduit.Corners[cornerIdx];
-      // An override of 0 or less means "use the stored radius".
-      double r = overrideRadius > 0.0 ? overrideRadius : corner.Radius;
-      if (r <= 0.0) return Point3d.Unset;
-
-      var poly = _polylines[_cornerPolyIdx[cornerIdx]];
-      bool closed = poly.IsClosed;
-      int segCount = closed ? poly.Count - 1 : poly.Count;
-      int vi = FindVertexIndex(poly, corner.Position);
-      if (vi < 0) return Point3d.Unset;
-
-      int pi = closed ? (vi - 1 + segCount) % segCount : vi - 1;
-      int ni = closed ? (vi + 1) % segCount : vi + 1;
-      if (pi < 0 || ni >= poly.Count) return Point3d.Unset;
-
-      var toP = poly[pi] - corner.Position;
-      toP.Unitize();
-      var toN = poly[ni] - corner.Position;
-      toN.Unitize();
-
-      var bisec = toP + toN;
-      if (!bisec.Unitize()) return Point3d.Unset;
-
-      double halfAngle = Math.Acos(Math.Max(-1, Math.Min(1, toP * toN))) / 2.0;
-      if (halfAngle < 1e-6) return Point3d.Unset;
-
-      // The centre lies on the bisector at r / sin(half angle); for 90° and r = 1 that is about
-      // 1.414 from the corner.
-      return corner.Position + bisec * (r / Math.Sin(halfAngle));
     }
   }
 }

@@ -239,7 +239,7 @@ namespace InsightDraw.Commands
 
         private static void RebuildAllPreviews(FilletConduit conduit, List<Polyline> polylines, List<CornerState> allCorners, List<int> cornerPolyIdx)
         {
-            // Build a PolyCurve from all fillet-edited polylines for preview
+            // Build one preview curve per fillet-edited polyline
             var previewCurves = new List<Curve>();
             for (int p = 0; p < polylines.Count; p++)
             {
@@ -251,22 +251,9 @@ namespace InsightDraw.Commands
                 if (c != null) previewCurves.Add(c);
             }
 
-            // A single result is previewed directly. Several results are appended into one
-            // PolyCurve so the conduit draws a single curve.
-            if (previewCurves.Count == 1)
-            {
-                conduit.PreviewCurve = previewCurves[0];
-            }
-            else if (previewCurves.Count > 1)
-            {
-                var pc = new PolyCurve();
-                foreach (var c in previewCurves) pc.Append(c);
-                conduit.PreviewCurve = pc;
-            }
-            else
-            {
-                conduit.PreviewCurve = null;
-            }
+            // Each result is drawn as its own curve: separate or closed polylines cannot be
+            // appended into one PolyCurve.
+            conduit.PreviewCurves = previewCurves;
         }
 
         /// <summary>

@@ -63,16 +63,22 @@ namespace InsightDraw.Tests
         }
 
         [Fact]
-        public void DraggingAFreshCornerFollowsItsBisectorAndShiftSnapsToTheCoarseStep()
+        public void DraggingACornerAddsItsMoveAlongTheBisectorToItsRadiusAndShiftSnapsToTheCoarseStep()
         {
             var doc = Host.NewDoc();
             Host.Polyline(doc, 0, 0, 10, 0, 10, 10);
 
             Host.Run("PolylineFillet", "0", "drag 10,0 8,2", "");
             Host.Run("PolylineFillet", "0", "drag 10,0 8,2 shift", "");
+            Host.Run("PolylineFillet", "0", "a", "1", "drag 10,0 9,1", "");
+            // A corner tilted 45° about x: the drag is measured in the plane of its edges.
+            doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(0, 10, 10), new Point3d(0, 0, 0), new Point3d(10, 0, 0) }), null);
+            Host.Run("PolylineFillet", "4", "drag 0,0 2,2", "");
 
             Assert.Equal(Math.Sqrt(8), Stored(doc, 1, "PolylineFilletRadius1"), 9);
             Assert.Equal(0, Stored(doc, 2, "PolylineFilletRadius1"));
+            Assert.Equal(1 + Math.Sqrt(2), Stored(doc, 3, "PolylineFilletRadius1"), 9);
+            Assert.Equal(2 + Math.Sqrt(2), Stored(doc, 5, "PolylineFilletRadius1"), 9);
         }
 
         [Fact]
