@@ -114,10 +114,11 @@ namespace InsightDraw.Core
                 // Setbacks that fit on the edge need no change; only overlapping pairs are shrunk.
                 if (dLeft + dRight <= segLen || dLeft + dRight <= 0.0) continue;
 
-                // The corner with the larger setback keeps its radius and the other is reduced, so
-                // one pass along the edges changes at most one corner per edge.
+                // The corner with the larger setback keeps its radius and the other is reduced; the
+                // larger is cut down too when its setback alone overruns the edge.
                 if (dLeft >= dRight)
                 {
+                    if (dLeft > segLen) corners[i].Radius *= segLen / dLeft;
                     // Right corner yields: s_next = L - s_left
                     double sNext = Math.Max(0.0, segLen * 0.999 - dLeft);
                     if (corners[next].IsEligible && corners[next].Radius > 0.0)
@@ -132,6 +133,7 @@ namespace InsightDraw.Core
                 }
                 else
                 {
+                    if (dRight > segLen) corners[next].Radius *= segLen / dRight;
                     double sPrev = Math.Max(0.0, segLen * 0.999 - dRight);
                     if (corners[i].IsEligible && corners[i].Radius > 0.0)
                     {

@@ -51,6 +51,14 @@ namespace InsightDraw.Tests
             // Right angles: each setback equals its radius, and both must fit on the 3-long edge.
             Assert.Equal(3.0, corners[1].Radius, 9);
             Assert.True(corners[1].Radius + corners[2].Radius <= 3.0);
+
+            // A sharp corner at its max radius next to an open end: its setback alone overruns the edge.
+            var sharp = Poly(0, 0, 10, 0, 0, 3);
+            var sharpCorners = FilletGeometry.BuildCorners(sharp);
+            sharpCorners[1].Radius = sharpCorners[1].MaxRadius;
+            var curve = FilletGeometry.BuildFilletedCurve(sharp, sharpCorners);
+            Assert.Equal(0.0, curve.PointAtStart.DistanceTo(new Point3d(0, 0, 0)), 9);
+            Assert.Equal(0.0, curve.PointAtEnd.DistanceTo(new Point3d(0, 3, 0)), 9);
         }
 
         [Fact]
