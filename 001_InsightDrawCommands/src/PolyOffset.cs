@@ -377,7 +377,7 @@ namespace InsightDraw.Commands
             var mouseRay = vp.ClientToWorld(e.ViewportPoint);
             // The hit point is projected onto the offset direction, so only the perpendicular
             // component counts and its sign picks the side.
-            var hitPt = ClosestPointOnRayToPlane(mouseRay, _activeAnchor, _offsetNormal);
+            var hitPt = ClosestPointOnRayToPlane(mouseRay, _activeAnchor, _curvePlane.Normal);
             double rawDist = (hitPt - _activeAnchor) * _offsetNormal;
 
             double snap = 0;
@@ -431,17 +431,17 @@ namespace InsightDraw.Commands
         }
 
         /// <summary>
-        /// Intersects the ray with the horizontal plane through the anchor.
+        /// Intersects the ray with the plane through the anchor with the given normal.
         /// </summary>
         private static Point3d ClosestPointOnRayToPlane(Line ray, Point3d anchor, Vector3d normal)
         {
             var rayDir = ray.Direction;
             rayDir.Unitize();
 
-            double denom = rayDir.Z;
+            double denom = rayDir * normal;
             if (Math.Abs(denom) > 1e-6)
             {
-                double t = (anchor.Z - ray.From.Z) / denom;
+                double t = ((anchor - ray.From) * normal) / denom;
                 if (t > 0) return ray.From + rayDir * t;
             }
 

@@ -47,10 +47,15 @@ namespace InsightDraw.Tests
 
             var output = Host.Run("PolyOffset", "0", "drag 10,5 13,5", "").output;
             Host.Run("PolyOffset", "0", "drag 10,5 7.3,5 ctrl", "");
+            // A polyline tilted 45° about x: its middle segment follows the cursor in the curve's plane.
+            doc.Objects.AddCurve(new PolylineCurve(new[] { new Point3d(0, 10, 10), new Point3d(0, 0, 0), new Point3d(10, 0, 0), new Point3d(10, 10, 10) }), null);
+            var tilted = Host.Run("PolyOffset", "3", "drag 5,0 5,-3", "").output;
 
             Assert.Contains("view: Offset: 3.00", output);
             Assert.Equal("0,-3 13,-3 13,10", Host.Vertices(Host.Geometry(doc, 1)));
             Assert.Equal("0,3 7,3 7,10", Host.Vertices(Host.Geometry(doc, 2)));
+            Assert.Contains("view: Offset: 4.24", tilted);
+            Assert.Equal("-4.243,10 -4.243,-3 14.243,-3 14.243,10", Host.Vertices(Host.Geometry(doc, 4)));
         }
 
         [Fact]
