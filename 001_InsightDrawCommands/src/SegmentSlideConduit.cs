@@ -61,17 +61,14 @@ namespace InsightDraw.Commands
             for (int i = 0; i < SourcePolyline.SegmentCount; i++)
             {
                 var seg = SourcePolyline.SegmentAt(i);
-                // Samples 11 points per segment (t = 0, 0.1, ..., 1). Because the comparison is
-                // strict, on a tie the earlier segment wins.
-                for (int k = 0; k <= 10; k++)
-                {
-                    double t = k / 10.0;
-                    var wp = seg.PointAt(t);
-                    var sp = vp.WorldToClient(wp);
-                    double d = Math.Sqrt((sp.X - screenPt.X) * (sp.X - screenPt.X) +
-                                         (sp.Y - screenPt.Y) * (sp.Y - screenPt.Y));
-                    if (d < bestD) { bestD = d; best = i; }
-                }
+                // The segment's nearest point on screen, so it is hit along its whole length at any
+                // zoom. Because the comparison is strict, on a tie the earlier segment wins.
+                Point2d a = vp.WorldToClient(seg.From), b = vp.WorldToClient(seg.To);
+                var onScreen = new Line(new Point3d(a.X, a.Y, 0), new Point3d(b.X, b.Y, 0));
+                var cursor = new Point3d(screenPt.X, screenPt.Y, 0);
+                double t = Math.Max(0, Math.Min(1, onScreen.ClosestParameter(cursor)));
+                double d = onScreen.PointAt(t).DistanceTo(cursor);
+                if (d < bestD) { bestD = d; best = i; }
             }
             return best;
         }

@@ -106,9 +106,9 @@ namespace InsightDraw.Commands
                 // A copy is taken, so later previews cannot change the committed shape.
                 _source = new Polyline(_conduit.PreviewPolyline);
                 _conduit.SourcePolyline = _source;
-                _conduit.ActiveSegment = -1;
                 _conduit.SlideDistance = 0;
             }
+            _conduit.ActiveSegment = -1;
             e.Cancel = true;
         }
 

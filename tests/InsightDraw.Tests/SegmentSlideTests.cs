@@ -33,14 +33,17 @@ namespace InsightDraw.Tests
         }
 
         [Fact]
-        public void EndSegmentOfAnOpenPolylineMovesItsFreeEndStraightAcross()
+        public void EndSegmentOfAnOpenPolylineMovesItsFreeEndStraightAcrossAndALongOneIsHitAnywhere()
         {
             var doc = Host.NewDoc();
             Host.Polyline(doc, 0, 0, 10, 0, 10, 10);
-
             Host.Run("SegmentSlide", "0", "drag 5,0 5,-2", "");
+            // 1000 pixels long: the press lies 50 pixels from any tenth of the segment.
+            Host.Polyline(doc, 0, 0, 100, 0, 100, 10);
+            Host.Run("SegmentSlide", "2", "drag 5,0 5,-3", "");
 
             Assert.Equal("0,-2 10,-2 10,10", Host.Vertices(Host.Geometry(doc, 1)));
+            Assert.Equal("0,-3 100,-3 100,10", Host.Vertices(Host.Geometry(doc, 3)));
         }
 
         [Fact]
