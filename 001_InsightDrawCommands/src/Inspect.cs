@@ -29,6 +29,8 @@ namespace InsightDraw.Commands
 
     protected override Result RunWidget(RhinoDoc doc, RunMode mode)
     {
+      // Meshes from an earlier run may belong to objects moved or edited since.
+      _meshCache.Clear();
       var gp = new GetPoint();
       gp.SetCommandPrompt("Hover over geometry to inspect. Hold Ctrl for individual segments. Press Esc to exit.");
       gp.AcceptNothing(true);
@@ -167,8 +169,7 @@ namespace InsightDraw.Commands
     }
 
     /// <summary>
-    /// Render meshes are built once per object id for speed; an object edited later still uses its
-    /// first mesh.
+    /// Render meshes are built once per object id for speed, and kept for the current run only.
     /// </summary>
     private readonly Dictionary<System.Guid, Mesh[]> _meshCache = new Dictionary<System.Guid, Mesh[]>();
 
