@@ -234,6 +234,7 @@ namespace InsightDraw.Commands
         private Curve _source;
         private bool _isDragging = false;
         private bool _extendingStart = false;
+        private bool _lockedIn = false;
 
         public event Action ModeChanged;
 
@@ -320,6 +321,7 @@ namespace InsightDraw.Commands
                 _source = _conduit.PreviewExtension.DuplicateCurve();
                 _conduit.SourceCurve = _source;
                 _conduit.ExtensionLength = 0;
+                _lockedIn = true;
             }
             e.Cancel = true;
         }
@@ -327,8 +329,9 @@ namespace InsightDraw.Commands
         private void RebuildPreviewAtPoint(Point3d dragPt)
         {
             double dist = _conduit.ActiveEndPoint.DistanceTo(dragPt);
-            // A drag of almost zero clears the preview, so confirming then adds nothing.
-            if (dist < 0.001) { _conduit.PreviewExtension = null; return; }
+            // A drag of almost zero leaves the preview at the locked-in curve; with none, it clears
+            // the preview, so confirming then adds nothing.
+            if (dist < 0.001) { _conduit.PreviewExtension = _lockedIn ? _source : null; return; }
 
             var style = _conduit.Mode switch
             {
