@@ -23,7 +23,7 @@ namespace InsightDraw.Commands
     private bool _isDragging;
     private int _dragHandle = -1;
     private double _startRadius;
-    private Vector3d[] _edgeDirs = Array.Empty<Vector3d>();
+    private Vector3d[] _bisectors = Array.Empty<Vector3d>();
     private double[] _tanHalfAngles = Array.Empty<double>();
     private Vector3d[] _planeNormals = Array.Empty<Vector3d>();
 
@@ -52,7 +52,7 @@ namespace InsightDraw.Commands
     private void PrecomputeCornerData()
     {
       var corners = _conduit.Corners;
-      _edgeDirs = new Vector3d[corners.Count];
+      _bisectors = new Vector3d[corners.Count];
       _tanHalfAngles = new double[corners.Count];
       _planeNormals = new Vector3d[corners.Count];
 
@@ -64,12 +64,12 @@ namespace InsightDraw.Commands
         bool closed = poly.IsClosed;
         // A closed polyline repeats its first point at the end, so wrapping indices modulo Count-1
         // skips the duplicate.
-        int segCount = closed ? poly.Count - 1 : poly.Count;
+        int ptCount = closed ? poly.Count - 1 : poly.Count;
         int vi = FindVertexIndex(poly, corners[i].Position);
         if (vi < 0) continue;
 
-        int pi = closed ? (vi - 1 + segCount) % segCount : vi - 1;
-        int ni = closed ? (vi + 1) % segCount : vi + 1;
+        int pi = closed ? (vi - 1 + ptCount) % ptCount : vi - 1;
+        int ni = closed ? (vi + 1) % ptCount : vi + 1;
         // Open-polyline end points have only one neighbour and get no cached data.
         if (pi < 0 || ni >= poly.Count) continue;
 
@@ -78,11 +78,11 @@ namespace InsightDraw.Commands
         var toN = poly[ni] - corners[i].Position;
         toN.Unitize();
 
-        var eDir = toP + toN;
+        var bisector = toP + toN;
         // Opposite edges (straight-through vertex) sum to zero; fall back to one edge direction so
         // the cached vector is still usable.
-        if (!eDir.Unitize()) eDir = toP;
-        _edgeDirs[i] = eDir;
+        if (!bisector.Unitize()) bisector = toP;
+        _bisectors[i] = bisector;
 
         // Clamped because rounding can push the dot product of unit vectors just past ±1, which
         // would make Acos return NaN.
@@ -155,12 +155,12 @@ namespace InsightDraw.Commands
 
       var ray = vp.ClientToWorld(e.ViewportPoint);
       // Projects the cursor ray to a point in the plane of the dragged corner.
-      var rayPt = ClosestPointOnLine(ray, _conduit.Corners[_dragHandle].Position, _planeNormals[_dragHandle]);
+      var rayPt = ClosestPointOnRayToPlane(ray, _conduit.Corners[_dragHandle].Position, _planeNormals[_dragHandle]);
 
       var toDrag = rayPt - _conduit.Corners[_dragHandle].Position;
       // One rule for the whole drag: motion along the bisector away from the corner adds to the
       // radius at the press, motion back past the corner takes from it, down to 0.
-      double radius = Math.Max(0, _startRadius + (toDrag * _edgeDirs[_dragHandle]) * _tanHalfAngles[_dragHandle]);
+      double radius = Math.Max(0, _startRadius + (toDrag * _bisectors[_dragHandle]) * _tanHalfAngles[_dragHandle]);
 
       double snap = 0;
       if (e.ShiftKeyDown) snap = _snapCoarse;
@@ -174,13 +174,13 @@ namespace InsightDraw.Commands
       {
         var poly = _polylines[_cornerPolyIdx[idx]];
         bool closed = poly.IsClosed;
-        int segCount = closed ? poly.Count - 1 : poly.Count;
+        int ptCount = closed ? poly.Count - 1 : poly.Count;
         int vi = FindVertexIndex(poly, _conduit.Corners[idx].Position);
         if (vi < 0) continue;
 
         int[] neighbours = {
-          closed ? (vi - 1 + segCount) % segCount : vi - 1,
-          closed ? (vi + 1) % segCount : vi + 1,
+          closed ? (vi - 1 + ptCount) % ptCount : vi - 1,
+          closed ? (vi + 1) % ptCount : vi + 1,
         };
         foreach (int ni in neighbours)
         {
@@ -191,7 +191,7 @@ namespace InsightDraw.Commands
             if (poly[ni].DistanceTo(_conduit.Corners[j].Position) > 1e-6) continue;
             double segLen = poly[vi].DistanceTo(poly[ni]);
             int first = _cornerPolyIdx.IndexOf(_cornerPolyIdx[idx]);
-            double nbrSB = FilletGeometry.GetSetback(_conduit.Corners[j], poly, j - first, _conduit.Corners.GetRange(first, poly.Count), closed, segCount);
+            double nbrSB = FilletGeometry.GetSetback(_conduit.Corners[j], poly, j - first, _conduit.Corners.GetRange(first, poly.Count), closed, ptCount);
             double maxSB = segLen * 0.999 - nbrSB;
             if (maxSB > 0 && _tanHalfAngles[idx] > 1e-10)
               radius = Math.Min(radius, maxSB * _tanHalfAngles[idx]);
@@ -262,7 +262,7 @@ namespace InsightDraw.Commands
       return best;
     }
 
-    private static Point3d ClosestPointOnLine(Line ray, Point3d anchor, Vector3d normal)
+    private static Point3d ClosestPointOnRayToPlane(Line ray, Point3d anchor, Vector3d normal)
     {
       var dir = ray.Direction;
       dir.Unitize();
@@ -270,10 +270,10 @@ namespace InsightDraw.Commands
       // Prefers the point where the ray crosses the plane through the anchor with that normal
       // (horizontal when the normal is zero), if that lies in front of the eye.
       if (!normal.Unitize()) normal = Vector3d.ZAxis;
-      double zDir = dir * normal;
-      if (Math.Abs(zDir) > 1e-6)
+      double denom = dir * normal;
+      if (Math.Abs(denom) > 1e-6)
       {
-        double t = ((anchor - ray.From) * normal) / zDir;
+        double t = ((anchor - ray.From) * normal) / denom;
         if (t > 0) return ray.From + dir * t;
       }
 

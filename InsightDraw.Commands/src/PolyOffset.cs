@@ -69,10 +69,10 @@ namespace InsightDraw.Commands
             Point3d handleAnchor = handlePositions[handlePositions.Count / 2];
             int midSeg = (int)(0.5 * polyline.SegmentCount);
             Line midSegment = polyline.SegmentAt(midSeg);
-            var offsetNormal = midSegment.Direction;
-            offsetNormal.Unitize();
+            var midDir = midSegment.Direction;
+            midDir.Unitize();
             // Offset direction is perpendicular to the polyline within curvePlane
-            var perpDir = Vector3d.CrossProduct(offsetNormal, curvePlane.Normal);
+            var perpDir = Vector3d.CrossProduct(midDir, curvePlane.Normal);
             perpDir.Unitize();
 
             double snapCoarse = UnitHelper.GetCoarseSnapIncrement(doc);
