@@ -275,8 +275,7 @@ namespace InsightDraw.Commands
 
             // Dragging – project screen point onto the handle's Z-plane
             var worldPt = ClosestPointOnRayAtZ(vp.ClientToWorld(e.ViewportPoint), _conduit.ActiveEndPoint.Z);
-            double dist = _conduit.ActiveEndPoint.DistanceTo(worldPt);
-            _conduit.ExtensionLength = dist;
+            _conduit.ExtensionLength = _conduit.ActiveEndPoint.DistanceTo(worldPt);
             RebuildPreviewAtPoint(worldPt);
             RhinoDoc.ActiveDoc?.Views.Redraw();
             // Cancelling stops the view from panning or rotating while a handle is being dragged.

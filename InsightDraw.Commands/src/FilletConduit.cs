@@ -22,10 +22,10 @@ namespace InsightDraw.Commands
         public int ActiveHandle { get; set; } = -1;
         public HashSet<int> SelectedHandles { get; set; } = new HashSet<int>();
 
-        private static readonly Color ColDim     = Color.FromArgb(100, 160, 160, 160);
-        private static readonly Color ColPreview = Color.FromArgb(255, 220,  60, 100);
-        private static readonly Color ColActive  = Color.FromArgb(255,  30, 160, 255);
-        private static readonly Color ColLabel   = Color.FromArgb(220,  40,  40,  40);
+        private static readonly Color ColDim     = InsightDrawColors.Dim;
+        private static readonly Color ColPreview = InsightDrawColors.Accent;
+        private static readonly Color ColActive  = InsightDrawColors.Active;
+        private static readonly Color ColLabel   = InsightDrawColors.Label;
         private const int HandleR = 7;
         private const int CrossSize = 6;
         private const float DashOn = 6f, DashOff = 4f;
@@ -103,8 +103,7 @@ namespace InsightDraw.Commands
                         var mid = new Point3d(
                             (arcCentre.X + c.Position.X) * 0.5, (arcCentre.Y + c.Position.Y) * 0.5, (arcCentre.Z + c.Position.Z) * 0.5);
                         var msc = vp.WorldToClient(mid);
-                        string lbl = $"Radius: {c.Radius:F2}";
-                        display.Draw2dText(lbl, isActive ? ColActive : ColLabel,
+                        display.Draw2dText($"Radius: {c.Radius:F2}", isActive ? ColActive : ColLabel,
                             new Point2d(msc.X + 8, msc.Y - 8), false, 11);
                     }
                 }

@@ -10,8 +10,6 @@ using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using InsightDraw.Core;
-using IDC = InsightDraw.Core.InsightDrawColors;
-using UnitHelper = InsightDraw.Core.UnitHelper;
 
 namespace InsightDraw.Commands
 {
@@ -184,12 +182,12 @@ namespace InsightDraw.Commands
 
     private void Label(string text, Point3d at)
     {
-      Conduit.AddLabel(text, at, IDC.Accent);
+      Conduit.AddLabel(text, at, InsightDrawColors.Accent);
     }
 
     private void InspectPolylineSegment(PolylineCurve polyline, Point3d mousePoint)
     {
-      Conduit.AddCurve(polyline, IDC.Dim, 1);
+      Conduit.AddCurve(polyline, InsightDrawColors.Dim, 1);
 
       int bestSeg = -1;
       double bestDist = double.MaxValue;
@@ -206,7 +204,7 @@ namespace InsightDraw.Commands
 
       var p0 = polyline.Point(bestSeg);
       var p1 = polyline.Point(bestSeg + 1);
-      Conduit.AddCurve(new LineCurve(p0, p1), IDC.Accent, 3);
+      Conduit.AddCurve(new LineCurve(p0, p1), InsightDrawColors.Accent, 3);
 
       var mid = new Point3d((p0.X + p1.X) * 0.5, (p0.Y + p1.Y) * 0.5, (p0.Z + p1.Z) * 0.5);
       Label($"{p0.DistanceTo(p1):F2}", mid);
@@ -214,7 +212,7 @@ namespace InsightDraw.Commands
 
     private void InspectCurve(Curve curve, Point3d mousePoint)
     {
-      Conduit.AddCurve(curve, IDC.Accent, 2);
+      Conduit.AddCurve(curve, InsightDrawColors.Accent, 2);
 
       curve.ClosestPoint(mousePoint, out double t);
       var pos = curve.PointAt(t);
@@ -223,12 +221,12 @@ namespace InsightDraw.Commands
       if (curve.TryGetArc(out Arc arc, ArcAngleTolerance))
       {
         Label($"R {arc.Radius:F2}   L {arc.Length:F2}", pos);
-        Conduit.AddPoint(arc.Center, IDC.Accent, 6);
+        Conduit.AddPoint(arc.Center, InsightDrawColors.Accent, 6);
       }
       else if (curve.TryGetCircle(out Circle circle, ArcAngleTolerance))
       {
         Label($"R {circle.Radius:F2}", pos);
-        Conduit.AddPoint(circle.Center, IDC.Accent, 6);
+        Conduit.AddPoint(circle.Center, InsightDrawColors.Accent, 6);
       }
       else
       {
@@ -250,7 +248,7 @@ namespace InsightDraw.Commands
 
       if (nearestEdge == null) return;
 
-      Conduit.AddCurve(nearestEdge, IDC.Accent, 2);
+      Conduit.AddCurve(nearestEdge, InsightDrawColors.Accent, 2);
       nearestEdge.ClosestPoint(mousePoint, out double tParam);
       var edgePt = nearestEdge.PointAt(tParam);
 
@@ -269,7 +267,7 @@ namespace InsightDraw.Commands
       {
         var loopCrv = loop.To3dCurve();
         if (loopCrv != null)
-          Conduit.AddCurve(loopCrv, IDC.Accent, 2);
+          Conduit.AddCurve(loopCrv, InsightDrawColors.Accent, 2);
       }
 
       // The face is duplicated alone so the area covers only that face, not the whole brep.

@@ -58,8 +58,7 @@ namespace InsightDraw.Commands
             _conduit.SlideDistance = Math.Abs(alongNormal);
 
             // Build preview polyline
-            var newPts = BuildSlidePreview(_source, _conduit.ActiveSegment, alongNormal);
-            _conduit.PreviewPolyline = newPts;
+            _conduit.PreviewPolyline = BuildSlidePreview(_source, _conduit.ActiveSegment, alongNormal);
             RhinoDoc.ActiveDoc?.Views.Redraw();
             DragUpdated?.Invoke();
             // Cancelling stops Rhino's own handling of the move while a drag is in progress.
