@@ -90,8 +90,10 @@ namespace InsightDraw.Commands
         // For a right angle, tan(45°) = 1, so a drag of 3 units along the bisector adds 3 to the
         // radius.
         _tanHalfAngles[i] = Math.Tan(Math.Acos(cosA) / 2.0);
-        // The plane of the corner's two edges, in which the drag is measured.
-        _planeNormals[i] = Vector3d.CrossProduct(toP, toN);
+        // The plane of the corner's two edges, in which the drag is measured; a straight-through
+        // vertex has none, so its drag is measured horizontally.
+        var planeNormal = Vector3d.CrossProduct(toP, toN);
+        _planeNormals[i] = planeNormal.Unitize() ? planeNormal : Vector3d.ZAxis;
       }
     }
 
@@ -155,7 +157,7 @@ namespace InsightDraw.Commands
 
       var ray = vp.ClientToWorld(e.ViewportPoint);
       // Projects the cursor ray to a point in the plane of the dragged corner.
-      var rayPt = ClosestPointOnRayToPlane(ray, _conduit.Corners[_dragHandle].Position, _planeNormals[_dragHandle]);
+      var rayPt = PolyOffsetMouseCallback.ClosestPointOnRayToPlane(ray, _conduit.Corners[_dragHandle].Position, _planeNormals[_dragHandle]);
 
       var toDrag = rayPt - _conduit.Corners[_dragHandle].Position;
       // One rule for the whole drag: motion along the bisector away from the corner adds to the
@@ -260,27 +262,6 @@ namespace InsightDraw.Commands
         if (d < bestDist) { bestDist = d; best = i; }
       }
       return best;
-    }
-
-    private static Point3d ClosestPointOnRayToPlane(Line ray, Point3d anchor, Vector3d normal)
-    {
-      var dir = ray.Direction;
-      dir.Unitize();
-
-      // Prefers the point where the ray crosses the plane through the anchor with that normal
-      // (horizontal when the normal is zero), if that lies in front of the eye.
-      if (!normal.Unitize()) normal = Vector3d.ZAxis;
-      double denom = dir * normal;
-      if (Math.Abs(denom) > 1e-6)
-      {
-        double t = ((anchor - ray.From) * normal) / denom;
-        if (t > 0) return ray.From + dir * t;
-      }
-
-      // Fallback for rays parallel to that plane or pointing away from it: closest ray point to
-      // the anchor, never behind the origin.
-      double proj = (anchor - ray.From) * dir;
-      return ray.From + dir * Math.Max(0, proj);
     }
   }
 }

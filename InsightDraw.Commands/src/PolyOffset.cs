@@ -431,9 +431,10 @@ namespace InsightDraw.Commands
         }
 
         /// <summary>
-        /// Intersects the ray with the plane through the anchor with the given normal.
+        /// Intersects the ray with the plane through the anchor with the given normal. Also serves
+        /// FilletMouseCallback's drag.
         /// </summary>
-        private static Point3d ClosestPointOnRayToPlane(Line ray, Point3d anchor, Vector3d normal)
+        internal static Point3d ClosestPointOnRayToPlane(Line ray, Point3d anchor, Vector3d normal)
         {
             var rayDir = ray.Direction;
             rayDir.Unitize();
